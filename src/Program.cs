@@ -60,8 +60,8 @@ internal sealed class Desktop : Form
         status.Font = new Font("Segoe UI Light", 32F);
         status.Dock = DockStyle.Fill;
         status.TextAlign = ContentAlignment.MiddleCenter;
-        Controls.Add(view);
         Controls.Add(status);
+        Controls.Add(view);
         Shown += InitializeView;
         watch.Interval = 400;
         watch.Tick += (s, e) =>

@@ -1,0 +1,7 @@
+/* Stand-in for Windows' user32.dll under Mono on Linux: only the entries that Program.cs calls.
+   Under X11 the window manager owns the title bar, so there is no system menu to extend. */
+#include <stdint.h>
+
+int SetProcessDpiAwarenessContext(intptr_t context) { return 1; }
+
+intptr_t GetSystemMenu(intptr_t window, int revert) { return 0; }

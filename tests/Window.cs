@@ -73,6 +73,13 @@ internal sealed class Window
         Form.Invoke((Action)(() => { }));
     }
 
+    // Delivers the system menu's "ECHO Launcher" command as Windows does.
+    internal void Command()
+    {
+        Message message = Message.Create(Form.Handle, 0x112, new IntPtr(0x1E00), IntPtr.Zero);
+        Do(() => typeof(Form).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, new object[] { message }));
+    }
+
     internal void Do(Action action)
     {
         Form.Invoke(action);

@@ -88,9 +88,10 @@ internal sealed class Window
     // Answers the message box that the program shows, by its button, and gives its title and text.
     internal static string Answer(string button)
     {
-        Form box = Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"));
+        Button answer = Until(() => Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(b => b.Text.Replace("&", "") == button));
+        Form box = answer.FindForm();
         string said = box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-        box.Invoke((Action)(() => box.Controls.OfType<Button>().First(b => b.Text == button).PerformClick()));
+        box.Invoke((Action)answer.PerformClick);
         return said;
     }
 

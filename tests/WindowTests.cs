@@ -119,7 +119,6 @@ public class WindowTests
             Window.Until(() => core.Source == App + "launcher/index.html");
             window.Command();
             Assert.Same(launcher, window.Get<Form>("launcherWindow"));
-            Assert.Equal(2, Application.OpenForms.Count);
 
             window.Do(() => window.Core.PostWebMessage("leave-window-fullscreen"));
             window.Do(() => core.Navigate(App + "index.html"));

@@ -15,7 +15,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect, ErrorHttpInvalidServerResponse, OperationCanceled }
 
-    public enum CoreWebView2CookieSameSiteKind { None, Lax, Strict }
+    public enum CoreWebView2CookieSameSiteKind { Strict }
 
     public sealed class CoreWebView2Environment
     {

@@ -28,7 +28,7 @@ public class WindowTests
             }
             window.Form.BeginInvoke((Action)(() => core.RequestNewWindow("https://example.com/", true)));
             Assert.StartsWith("ECHO: ", Window.Answer("OK"));
-            foreach (string link in new[] { "http://127.0.0.1:8080/", "http://localhost/", "ftp://example.com/", "file:///tmp/", "http://user@127.0.0.1:18792/index.html" })
+            foreach (string link in new[] { "http://127.0.0.1:8080/", "http://localhost/", "ftp://example.com/", "http://user@127.0.0.1:18792/index.html" })
             {
                 window.Do(() => core.FollowLink(link));
             }

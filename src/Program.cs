@@ -97,7 +97,7 @@ internal sealed class Desktop : Form
             AppendMenu(menu, 0x800, UIntPtr.Zero, null);
             // The id must keep its low four bits clear, because WndProc masks them away when it
             // matches the command.
-            AppendMenu(menu, 0, new UIntPtr((uint)LauncherCommand), "ECHO Launcher");
+            AppendMenu(menu, 0, new UIntPtr(LauncherCommand), "ECHO Launcher");
         }
     }
 

@@ -444,15 +444,15 @@ internal sealed class Desktop : Form
                 if (e.IsSuccess)
                 {
                     Uri current;
-                    bool app = Uri.TryCreate(core.Source, UriKind.Absolute, out current) && IsApp(current) && current.AbsolutePath == home.AbsolutePath;
+                    bool atHome = Uri.TryCreate(core.Source, UriKind.Absolute, out current) && IsApp(current) && current.AbsolutePath == home.AbsolutePath;
                     // Fullscreen is toggled only on a transition between the home page and any
                     // other page. This means a user's manual toggle survives reloads of the same
                     // page.
-                    if (app != homePage)
+                    if (atHome != homePage)
                     {
-                        SetWindowFullScreen(app);
+                        SetWindowFullScreen(atHome);
                     }
-                    homePage = app;
+                    homePage = atHome;
                     status.Visible = false;
                     view.Focus();
                 }
